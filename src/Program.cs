@@ -38,13 +38,13 @@ namespace JWTSignAndEncrypt
 
         static void Main(string[] args)
         {
-            DateTime time = new DateTime(GetTime() + (10 * 60 * 1000));
+            long time = (GetTime() + (10 * 60 * 1000)) / 1000;
 
             var payload = new Dictionary<string, object>()
             {
                     { "jti", ORIGEN + "_" + Guid.NewGuid().ToString()},
-                    { "iat", DateTime.UtcNow.Ticks },
-                    { "exp", time.Ticks },
+                    { "iat", GetTime() / 1000 },
+                    { "exp", time },
                     { "login",  USER},
                     { "password", PASSWORD},
                     { "origen", ORIGEN}

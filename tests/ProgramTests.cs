@@ -46,8 +46,9 @@ namespace JWTSignAndEncrypt
             Assert.Equal(Field("PASSWORD").GetValue(null), claims["password"]);
             Assert.Equal(origen, claims["origen"]);
             Assert.StartsWith(origen + "_", (string)claims["jti"]);
-            long inTenMinutes = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 10 * 60 * 1000;
-            Assert.InRange(Convert.ToInt64(claims["exp"]), inTenMinutes - 60 * 1000, inTenMinutes + 1000);
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            Assert.InRange(Convert.ToInt64(claims["iat"]), now - 60, now);
+            Assert.InRange(Convert.ToInt64(claims["exp"]), now + 9 * 60, now + 10 * 60);
         }
 
         [Fact]
