@@ -38,13 +38,13 @@ namespace JWTSignAndEncrypt
 
         static void Main(string[] args)
         {
-            long time = (GetTime() + (10 * 60 * 1000)) / 1000;
+            long time = GetTime() / 1000;
 
             var payload = new Dictionary<string, object>()
             {
                     { "jti", ORIGEN + "_" + Guid.NewGuid().ToString()},
-                    { "iat", GetTime() / 1000 },
-                    { "exp", time },
+                    { "iat", time },
+                    { "exp", time + (10 * 60) },
                     { "login",  USER},
                     { "password", PASSWORD},
                     { "origen", ORIGEN}
